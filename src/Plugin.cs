@@ -38,7 +38,7 @@ public sealed class Plugin : BaseUnityPlugin {
   /// Disabling cancels coating and clears input state; destroying also removes the patches.
   /// </summary>
   private void OnDisable() { Coating.Cancel(); HeldPitch.Reset(); Finishes.Dispose(quitting); }
-  private void OnDestroy() { Coating.Cancel(); harmony?.UnpatchSelf(); Registration.Dispose(quitting); Instance = null; }
+  private void OnDestroy() { Coating.Cancel(); harmony?.UnpatchAll(Id); Registration.Dispose(quitting); Instance = null; }
   internal static void Warn(string s) { Instance?.Logger.LogWarning(s); }
 
   /// <summary>

@@ -1,0 +1,50 @@
+/*
+ * Stand-in for the BepInEx plug-in loader's API: the BepInPlugin attribute that the loader looks
+ * for, BaseUnityPlugin (a MonoBehaviour) and its Logger, which writes to the console as the
+ * loader's log does. Not the loader.
+ */
+using System;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID; this.Name = Name; this.Version = System.Version.Parse(Version);
+        }
+    }
+
+    public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            var info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
+            Logger = new Logging.ManualLogSource(info?.Name ?? GetType().Name);
+        }
+        public Logging.ManualLogSource Logger { get; }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public sealed class ManualLogSource
+    {
+        public string SourceName { get; }
+        /// <summary>Every line logged, as "Level: text"; the loader's console shows the same.</summary>
+        public static event Action<string> Logged;
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        void Log(string level, object data)
+        {
+            string line = "[" + level + ":" + SourceName + "] " + data;
+            Console.WriteLine(line);
+            Logged?.Invoke(line);
+        }
+        public void LogInfo(object data) => Log("Info", data);
+        public void LogWarning(object data) => Log("Warning", data);
+    }
+}
