@@ -25,7 +25,7 @@ namespace Pitchit {
 		internal Grade(Grade basis,string berry,string label,int pigmentIndex,Color hand,Color glaze,Color accent){
 			// The finish encodes the basis and pigment: basis 2 with pigment 7 gives 23.
 			Prefab=basis.Prefab+"_"+berry;Name=label+" "+basis.Name;Icon=basis.Icon;Pigment=pigmentIndex;Finish=basis.Finish+3*pigmentIndex;
-			HandColor=hand;Glaze=glaze;AccentColor=accent;Amount=1;Ingredients=new[]{new Ingredient(basis.Prefab,1),new Ingredient(berry,1)};
+			HandColor=hand;Glaze=glaze;AccentColor=accent;Amount=1;Craftable=true;Ingredients=new[]{new Ingredient(basis.Prefab,1),new Ingredient(berry,1)};
 			// Only pigment 7 glows, with a strength chosen by the basis finish.
 			if(pigmentIndex==7)Emission=basis.Finish==1?new Color(.011f,.026f,.052f):basis.Finish==2?new Color(.007f,.017f,.037f):new Color(.012f,.02f,.046f);
 		}

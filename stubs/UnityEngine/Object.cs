@@ -17,7 +17,13 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        public string name { get; set; } = "";
+        string nameValue = "";
+        /// <summary>A component shares its GameObject's name, as in the engine.</summary>
+        public string name
+        {
+            get => this is Component c && c.gameObjectValue != null ? c.gameObjectValue.name : nameValue;
+            set { if (this is Component c && c.gameObjectValue != null) c.gameObjectValue.name = value; else nameValue = value; }
+        }
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b) => a ? (bool)b && ReferenceEquals(a, b) : !b;
         public static bool operator !=(Object a, Object b) => !(a == b);
