@@ -41,6 +41,7 @@ sealed class World : IDisposable
         dbObject.SetActive(true);
         Root(new GameObject("_ZNetScene")).AddComponent<ZNetScene>();
         var playerObject = Root(new GameObject("Player"));
+        playerObject.transform.position = new Vector3(0, 40, 0);
         playerObject.AddComponent<ZNetView>();
         Player = playerObject.AddComponent<Player>();
         Player.SetPlayerID(7, "Builder");
