@@ -30,20 +30,12 @@ public class GlowTests
         Engine.Run(0.25f);
     }
 
-    /// <summary>A world whose player stands beside where World.Piece builds, in reach.</summary>
-    static World Near()
-    {
-        var world = new World();
-        world.Player.transform.position = new Vector3(0, 40, 0);
-        return world;
-    }
-
     static Material Shown(WearNTear piece) => piece.m_new.GetComponent<MeshRenderer>().sharedMaterial;
 
     [Fact]
     public void WayfinderWallLightsItsGroovesOnlyByNight()
     {
-        using var world = Near();
+        using var world = new World();
         At(world, 0.5f);
         Material source = new(World.Wood) { name = "woodwall", mainTexture = Wood(true) };
         WearNTear wall = world.Piece(material: source);
@@ -82,7 +74,7 @@ public class GlowTests
     [Fact]
     public void AWoodWithoutGroovesGetsNoMask()
     {
-        using var world = Near();
+        using var world = new World();
         At(world, 0.5f);
         Material source = new(World.Wood) { name = "woodwall", mainTexture = Wood(false) };
         WearNTear wall = world.Piece(material: source);
@@ -97,7 +89,7 @@ public class GlowTests
     [Fact]
     public void RoofedStarterWoodTakesWayfinderAsDecorationAndRefusesTar()
     {
-        using var world = Near();
+        using var world = new World();
         WearNTear roof = world.Piece("wood_roof", noRoofWear: false);
         ItemDrop.ItemData tar = world.Hold("Pitchit_TarPitch");
         world.Press();
