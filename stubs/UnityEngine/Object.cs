@@ -77,7 +77,7 @@ namespace UnityEngine
                 foreach (object item in list) copy.Add(CopySerialized(item, map));
                 return copy;
             }
-            if (!t.IsSerializable && !t.IsValueType) return value;
+            if (!t.IsDefined(typeof(SerializableAttribute), false) && !t.IsValueType) return value;
             object clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(value, null);
             if (!t.IsValueType) map[value] = clone;
             CopyFields(clone, value, map);
