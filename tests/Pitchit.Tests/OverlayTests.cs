@@ -54,7 +54,6 @@ public class OverlayTests
     {
         WearNTear piece = world.Piece(prefab, At, null, noRoofWear);
         piece.m_new.GetComponent<MeshFilter>().sharedMesh = mesh;
-        world.Player.transform.position = At + new Vector3(0, -1, -2);
         world.Env.m_debugTimeOfDay = true;
         world.Env.m_debugTime = 0.5f;
         world.Hold("Pitchit_WayfinderPurple");
