@@ -21,14 +21,6 @@ public class FinishTests
 
     static MeshRenderer Model(WearNTear w) => w.GetComponentsInChildren<MeshRenderer>(true)[0];
 
-    /// <summary>The player stands beside the pieces (they are at y 40, z 2) so they are in reach.</summary>
-    static World Stand()
-    {
-        var world = new World();
-        world.Player.transform.position = new Vector3(0, 40, 0);
-        return world;
-    }
-
     /// <summary>A wall built and coated with the held pitch by a fresh attack press.</summary>
     static WearNTear Coated(World world, Material material, float x = 0)
     {
@@ -41,7 +33,7 @@ public class FinishTests
     [Fact]
     public void CoatedWoodTakesTheGlazeAndMetalBesideItStays()
     {
-        using var world = Stand();
+        using var world = new World();
         Material wood = Wood(), metal = new(World.Wood) { name = "woodwall_metal" };
         metal.SetColor("_Color", Base);
         WearNTear wall = world.Piece(material: wood);
@@ -62,7 +54,7 @@ public class FinishTests
     [Fact]
     public void WallsOfOneTierShareOneCopyUntilTheLastIsDestroyed()
     {
-        using var world = Stand();
+        using var world = new World();
         Material wood = Wood();
         world.Hold("Pitchit_TarPitch", 2);
         WearNTear first = Coated(world, wood), second = Coated(world, wood, 2);
@@ -79,7 +71,7 @@ public class FinishTests
     [Fact]
     public void DisablingThePlugInPutsTheOriginalsBack()
     {
-        using var world = Stand();
+        using var world = new World();
         Material wood = Wood();
         world.Hold("Pitchit_TarPitch");
         WearNTear wall = Coated(world, wood);
@@ -92,7 +84,7 @@ public class FinishTests
     [Fact]
     public void QuittingReleasesCopiesWithoutWritingRenderers()
     {
-        using var world = Stand();
+        using var world = new World();
         world.Hold("Pitchit_TarPitch");
         WearNTear wall = Coated(world, Wood());
         MeshRenderer model = Model(wall);
@@ -105,7 +97,7 @@ public class FinishTests
     [Fact]
     public void MattePigmentLowersGlossWhereSheenRaisesIt()
     {
-        using var world = Stand();
+        using var world = new World();
         Material wood = Wood();
         world.Hold("Pitchit_TarPitch_Coal");
         WearNTear graphite = Coated(world, wood);
@@ -120,7 +112,7 @@ public class FinishTests
     [Fact]
     public void GlowingPigmentLightsTheCopy()
     {
-        using var world = Stand();
+        using var world = new World();
         world.Hold("Pitchit_TarPitch_MushroomMagecap");
         Material copy = Model(Coated(world, Wood())).sharedMaterial;
         Assert.Equal(new Color(.007f, .017f, .037f, 0f), copy.GetColor("_EmissionColor"));
@@ -160,7 +152,7 @@ public class FinishTests
     [Fact]
     public void FrostedSapShowsAFrostedGrainTexture()
     {
-        using var world = Stand();
+        using var world = new World();
         Texture2D grain = Grain(128);
         Color32[] before = grain.GetPixels32();
         world.Hold("Pitchit_FrostedSapPitch");
@@ -185,7 +177,7 @@ public class FinishTests
     [Fact]
     public void CopiesOfOneTextureShareItsFrostUntilTheLastIsDestroyed()
     {
-        using var world = Stand();
+        using var world = new World();
         Texture2D grain = Grain(128);
         world.Hold("Pitchit_FrostedSapPitch", 2);
         WearNTear first = Coated(world, Wood("woodwall", grain)), second = Coated(world, Wood("woodbeam", grain), 2);
@@ -205,7 +197,7 @@ public class FinishTests
     [Fact]
     public void SmallTextureKeepsThePlainGlaze()
     {
-        using var world = Stand();
+        using var world = new World();
         Texture2D grain = Grain(32);
         world.Hold("Pitchit_FrostedSapPitch");
         Material copy = Model(Coated(world, Wood(texture: grain))).sharedMaterial;
@@ -217,7 +209,7 @@ public class FinishTests
     [Fact]
     public void AtMostTwelveFrostedTexturesExist()
     {
-        using var world = Stand();
+        using var world = new World();
         // Coats written straight into the ZDO; the next wear update refreshes the look.
         WearNTear[] walls = Enumerable.Range(0, 13)
             .Select(i => world.Piece(at: new Vector3(3 * i, 40, 9), material: Wood("woodwall", Grain(64, "wood_" + i)))).ToArray();
