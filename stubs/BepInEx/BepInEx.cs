@@ -35,14 +35,10 @@ namespace BepInEx.Logging
     public sealed class ManualLogSource
     {
         public string SourceName { get; }
-        /// <summary>Every line logged, as "Level: text"; the loader's console shows the same.</summary>
-        public static event Action<string> Logged;
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         void Log(string level, object data)
         {
-            string line = "[" + level + ":" + SourceName + "] " + data;
-            Console.WriteLine(line);
-            Logged?.Invoke(line);
+            Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
         }
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);

@@ -21,7 +21,6 @@ public class Character : MonoBehaviour
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
-    public void SetHealth(float health) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("health", health); }
     public bool IsDead() => GetHealth() <= 0f;
     /// <summary>Swimming below the water level by more than the swim depth.</summary>
     public bool IsSwimming() => transform.position.y < WearNTear.WaterLevel - m_swimDepth;

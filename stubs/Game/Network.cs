@@ -29,7 +29,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public static ZDOID None => default;
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -53,7 +52,6 @@ public class ZDO
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => owner != 0;
 
     T Get<T>(string key, T fallback) => values.TryGetValue(key, out object v) && v is T t ? t : fallback;
     public int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
@@ -120,9 +118,8 @@ public class ZNet : MonoBehaviour
     /// <summary>Network time: game time since the session began.</summary>
     public DateTime GetTime() => Epoch.AddSeconds(Time.time);
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
-    /// <summary>Stand-in's own entries: a peer joins or leaves this session.</summary>
+    /// <summary>Stand-in's own entry: a peer joins this session.</summary>
     public void Connect(long uid) { if (GetPeer(uid) == null) m_peers.Add(new ZNetPeer(uid)); }
-    public void Disconnect(long uid) => m_peers.RemoveAll(p => p.m_uid == uid);
 
     internal void Send(ZNetView view, string method, object[] args)
     {
@@ -169,12 +166,8 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     public void Register<T1, T2>(string name, Action<long, T1, T2> handler) => handlers[name] = handler;
-    public void Register<T>(string name, Action<long, T> handler) => handlers[name] = handler;
-    public void Register(string name, Action<long> handler) => handlers[name] = handler;
-    public void Unregister(string name) => handlers.Remove(name);
 
     /// <summary>Sends the call to the ZDO's owner; it runs on a later frame.</summary>
     public void InvokeRPC(string method, params object[] parameters)
@@ -193,7 +186,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     internal readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -201,7 +193,7 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        foreach (GameObject prefab in m_prefabs.Concat(m_nonNetViewPrefabs))
+        foreach (GameObject prefab in m_prefabs)
             m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
     private void OnDestroy() { if (instance == this) instance = null; }

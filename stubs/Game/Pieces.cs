@@ -26,15 +26,12 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
-        public bool m_recover = true;
     }
 }
 
 public class HitData
 {
     public DamageTypes m_damage;
-    public Vector3 m_point;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 
     public struct DamageTypes

@@ -175,7 +175,6 @@ namespace UnityEngine.Rendering
     {
         internal byte[] data;
         public bool hasError => data == null;
-        public bool done => true;
         public void WaitForCompletion() { }
         public T[] GetData<T>() where T : struct => MemoryMarshal.Cast<byte, T>(data).ToArray();
     }

@@ -221,7 +221,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     }
 
-    public sealed class Transform : Component, IEnumerable
+    public sealed class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentValue;
@@ -230,9 +230,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -256,11 +253,6 @@ namespace UnityEngine
         {
             get => localToWorldMatrix.MultiplyPoint3x4(Vector3.zero);
             set => localPosition = parentValue ? parentValue.worldToLocalMatrix.MultiplyPoint3x4(value) : value;
-        }
-        public Quaternion rotation
-        {
-            get => parentValue ? parentValue.rotation * localRotation : localRotation;
-            set => localRotation = parentValue ? Quaternion.Inverse(parentValue.rotation) * value : value;
         }
         public Vector3 lossyScale => parentValue ? Vector3.Scale(parentValue.lossyScale, localScale) : localScale;
         public bool IsChildOf(Transform p)
