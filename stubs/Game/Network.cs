@@ -42,13 +42,11 @@ public class ZDO
     readonly Dictionary<string, object> values = new Dictionary<string, object>();
     public ZDOID m_uid;
     long owner;
-    int prefab;
-    Vector3 position;
+    internal int prefab;
+    internal Vector3 position;
 
     public int GetPrefab() => prefab;
-    public void SetPrefab(int value) => prefab = value;
     public Vector3 GetPosition() => position;
-    public void SetPosition(Vector3 value) => position = value;
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
@@ -79,10 +77,8 @@ public class ZDOMan
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
-        var zdo = new ZDO { m_uid = new ZDOID(m_sessionID, ++nextID) };
+        var zdo = new ZDO { m_uid = new ZDOID(m_sessionID, ++nextID), prefab = prefabHash, position = position };
         zdo.SetOwner(m_sessionID);
-        zdo.SetPrefab(prefabHash);
-        zdo.SetPosition(position);
         objects[zdo.m_uid] = zdo;
         return zdo;
     }

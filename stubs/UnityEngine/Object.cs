@@ -197,7 +197,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
     }
@@ -208,7 +207,6 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectValue;
         public Transform transform => gameObjectValue.transform;
         public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObjectValue.GetComponent(type);
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t; t = t.parent)
@@ -229,21 +227,15 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parentValue; set => SetParent(value, true); }
+        public Transform parent => parentValue;
 
-        public void SetParent(Transform p, bool worldPositionStays = true)
+        /// <summary>Keeps the local position, rotation and scale under the new parent.</summary>
+        public void SetParent(Transform p, bool worldPositionStays)
         {
-            Matrix4x4 world = localToWorldMatrix;
+            if (worldPositionStays) throw new NotSupportedException("the stand-in keeps local placement only");
             if (parentValue) parentValue.children.Remove(this);
             parentValue = p;
             if (p) p.children.Add(this);
-            if (worldPositionStays)
-            {
-                Matrix4x4 local = (p ? p.worldToLocalMatrix : Matrix4x4.identity) * world;
-                localPosition = local.GetColumn(3);
-                localScale = new Vector3(((Vector3)local.GetColumn(0)).magnitude, ((Vector3)local.GetColumn(1)).magnitude, ((Vector3)local.GetColumn(2)).magnitude);
-                localRotation = Quaternion.LookRotation(local.GetColumn(2), local.GetColumn(1));
-            }
         }
 
         public Matrix4x4 localToWorldMatrix =>

@@ -71,7 +71,6 @@ namespace UnityEngine
         }
 
         public bool HasProperty(int id) => shader != null && shader.properties.Contains(id);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public Color GetColor(int id) => colors.TryGetValue(id, out var c) ? c : default;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetColor(int id, Color c) => colors[id] = c;
@@ -83,7 +82,6 @@ namespace UnityEngine
         public Texture GetTexture(int id) => textures.TryGetValue(id, out var t) ? t : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTexture(int id, Texture t) => textures[id] = t;
-        public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
         public Vector2 GetTextureScale(string name) => scales.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.one;
         public void SetTextureScale(string name, Vector2 v) => scales[Shader.PropertyToID(name)] = v;
         public Vector2 GetTextureOffset(string name) => offsets.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.zero;
