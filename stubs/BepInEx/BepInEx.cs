@@ -10,13 +10,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID; this.Name = Name; this.Version = System.Version.Parse(Version);
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour

@@ -63,7 +63,7 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && m_rightItem == item;
 
-    /// <summary>Weapons and tools go into the right hand, replacing what it held.</summary>
+    /// <summary>Tools go into the right hand, replacing what it held.</summary>
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (!item.IsEquipable() || !m_inventory.ContainsItem(item)) return false;
@@ -157,12 +157,12 @@ public class Player : Humanoid
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     /// <summary>Every centre message shown, oldest first.</summary>
     public readonly List<string> m_centerMessages = new List<string>();
 
     private void Awake() { instance = this; }
-    public void ShowMessage(MessageType type, string text) { if (type == MessageType.Center) m_centerMessages.Add(text); }
+    public void ShowMessage(MessageType type, string text) => m_centerMessages.Add(text);
     public string LastCenterMessage => m_centerMessages.Count > 0 ? m_centerMessages[m_centerMessages.Count - 1] : null;
 }

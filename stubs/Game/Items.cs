@@ -40,8 +40,7 @@ public class ObjectDB : MonoBehaviour
             if (item) m_itemByHash[item.name.GetStableHashCode()] = item;
     }
 
-    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
-    public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out var item) ? item : null;
+    public GameObject GetItemPrefab(string name) => m_itemByHash.TryGetValue(name.GetStableHashCode(), out var item) ? item : null;
 }
 
 public class ItemDrop : MonoBehaviour
@@ -57,9 +56,7 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
 
         public ItemData Clone() => (ItemData)MemberwiseClone();
-        public bool IsEquipable() =>
-            m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.OneHandedWeapon ||
-            m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Shield;
+        public bool IsEquipable() => m_shared.m_itemType == ItemType.Tool;
 
         [Serializable]
         public class SharedData
@@ -70,12 +67,7 @@ public class ItemDrop : MonoBehaviour
             public Sprite[] m_icons = new Sprite[0];
         }
 
-        public enum ItemType
-        {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15,
-            Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20
-        }
+        public enum ItemType { Material = 1, Tool = 19 }
     }
 }
 
@@ -83,7 +75,6 @@ public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
@@ -149,7 +140,7 @@ public static class InventoryGui
     public static bool DoCrafting(Player player, Recipe recipe)
     {
         Inventory inventory = player.GetInventory();
-        if (!recipe || !recipe.m_item || !recipe.m_enabled ||
+        if (!recipe || !recipe.m_item ||
             recipe.m_resources.Any(r => !r.m_resItem || inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount))
             return false;
         foreach (Piece.Requirement r in recipe.m_resources) inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);

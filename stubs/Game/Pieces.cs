@@ -36,13 +36,9 @@ public class HitData
 
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-        public void Modify(float multiplier)
-        {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier;
-            m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
-        }
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float m_damage, m_blunt, m_fire;
+        public void Modify(float multiplier) { m_damage *= multiplier; m_blunt *= multiplier; m_fire *= multiplier; }
+        public float GetTotalDamage() => m_damage + m_blunt + m_fire;
     }
 }
 
@@ -50,7 +46,7 @@ public class WearNTear : MonoBehaviour
 {
     public const float WaterLevel = 30f;
     static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
-    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient, ClothHard }
+    public enum MaterialType { Wood, HardWood, ClothHard }
     public MaterialType m_materialType;
     public bool m_noRoofWear = true;
     public float m_health = 100f;
@@ -154,12 +150,8 @@ public class EnvMan : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     public void SetForceEnvironment(string env) => m_forceEnv = env;
     public bool IsWet() => m_forceEnv == "Rain" || m_forceEnv == "LightRain" || m_forceEnv == "ThunderStorm";
-    /// <summary>Fraction of the day from network time; a day starts at midnight.</summary>
-    public float GetDayFraction()
-    {
-        double seconds = ZNet.instance ? (ZNet.instance.GetTime() - new System.DateTime(2026, 1, 1)).TotalSeconds : Time.time;
-        return (float)(seconds % m_dayLengthSec / m_dayLengthSec);
-    }
+    /// <summary>Fraction of the day from game time, which network time follows; a day starts at midnight.</summary>
+    public float GetDayFraction() => Time.time % m_dayLengthSec / m_dayLengthSec;
 }
 
 public class GameCamera : MonoBehaviour

@@ -216,7 +216,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             transform.Tree().Where(t => includeInactive || t.gameObject.activeInHierarchy)
                 .SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     }
 
     public sealed class Transform : Component
@@ -312,7 +311,7 @@ namespace UnityEngine
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.deltaTime = deltaTime;
-            Time.time += deltaTime * Time.timeScale;
+            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Time.frameCount++;
             foreach (var b in behaviours.ToList())
@@ -331,16 +330,12 @@ namespace UnityEngine
         {
             foreach (var b in behaviours.ToList()) b.Send("OnApplicationQuit");
             foreach (var b in behaviours.ToList())
-                if (b) Object.Destroy(b.transform.root());
-        }
-    }
-
-    internal static class TransformExtensions
-    {
-        internal static GameObject root(this Transform t)
-        {
-            while (t.parent) t = t.parent;
-            return t.gameObject;
+            {
+                if (!b) continue;
+                Transform root = b.transform;
+                while (root.parent) root = root.parent;
+                Object.Destroy(root.gameObject);
+            }
         }
     }
 
@@ -349,7 +344,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 }
