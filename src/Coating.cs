@@ -160,7 +160,7 @@ internal static class Coating
     /// </summary>
     static void Request(WearNTear w, long sender, ZDOID id, string t) {
         ZNetView v = w ? w.GetComponent<ZNetView>() : null;
-        if (!Plugin.Running || !v || !v.IsValid() || !v.IsOwner() || !EligibleFor(w, 79) || AlreadyFinished(w) ||
+        if (!Plugin.Running || !v || !v.IsValid() || !v.IsOwner() || !EligibleFor(w, Grades.WayfinderBlue) || AlreadyFinished(w) ||
             Reserved(v) || string.IsNullOrEmpty(t) || t.Length != 32)
             return;
         GameObject g = ZNetScene.instance.FindInstance(id);

@@ -119,7 +119,7 @@ namespace Pitchit {
 			// Every source material gets 117 boxes, indexed by tier and band.
 			if(!Variants.TryGetValue(source,out boxes)){boxes=new Variant[117];Variants.Add(source,boxes);}
 			// authored planks occupy their own twelve boxes, separated from full-mesh bands
-			int slot=band<0?tier-1:93+(tier-79+(authored?3:0))*4+band;
+			int slot=band<0?tier-1:Grades.MaxFinish+(tier-Grades.WayfinderBlue+(authored?3:0))*4+band;
 			// Tier 80 with band 2 lands in box 99, or 111 when authored. A negative band uses box
 			// tier-1.
 			Variant variant=boxes[slot];
@@ -131,8 +131,8 @@ namespace Pitchit {
 				Color f=grade.Glaze;
 				Tint(coated,ColorProperty,f);
 				Tint(coated,BaseColor,f);
-				bool matte=grade.Pigment==11||grade.Pigment==17;
-				float sheen=grade.Pigment==12?0.26f:grade.Pigment==22?0.31f:grade.Pigment==24?0.24f:0.14f;
+				bool matte=grade.Pigment==Grades.Charcoal||grade.Pigment==Grades.Frost;
+				float sheen=grade.Pigment==Grades.Ember?0.26f:grade.Pigment==Grades.WaxedObsidian?0.31f:grade.Pigment==Grades.BurnishedHoney?0.24f:0.14f;
 				Color specular;
 				// Specular is authored only when gloss/smoothness are absent.
 				if(!(Sheen(coated,Glossiness,matte,sheen)|Sheen(coated,GlossMapScale,matte,sheen)|Sheen(coated,Smoothness,matte,sheen))&&coated.HasProperty(SpecColor)){
@@ -156,7 +156,7 @@ namespace Pitchit {
 				}
 				// The source texture is kept so Restore can release the shared frosted copy. It is
 				// null when frost was not applied.
-				Texture frostSource=tier==87?FrostGrain.Bind(coated):null;
+				Texture frostSource=tier==Grades.FrostedSap?FrostGrain.Bind(coated):null;
 				boxes[slot]=variant=new Variant{Source=source,Coated=coated,Slot=slot,FrostSource=frostSource};
 			}
 			// Each GetVariant call is matched by exactly one decrement in Restore.

@@ -210,7 +210,7 @@ internal static class Finishes
         // Unbanded tiers use slot tier-1. Banded ones start at 93 with four bands per tier from
         // tier 79, so tier 80 band 2 is 93 + 4 + 2 = 99, and tier 81 band 3 is 104, the last of
         // the 105 slots.
-        int slot = band < 0 ? tier - 1 : 93 + (tier - 79) * 4 + band;
+        int slot = band < 0 ? tier - 1 : Grades.MaxFinish + (tier - Grades.WayfinderBlue) * 4 + band;
         Variant variant = byTier[slot];
         if (variant == null) {
             Material coated = new(source) { name = source.name + " (Pitchit " + tier + ")" };
@@ -221,8 +221,8 @@ internal static class Finishes
             Color factor = finish.Glaze;
             Tint(coated, ColorProperty, factor);
             Tint(coated, BaseColor, factor);
-            bool matte = finish.Pigment == 11 || finish.Pigment == 17;
-            float sheen = finish.Pigment == 12 ? 0.26f : finish.Pigment == 22 ? 0.31f : finish.Pigment == 24 ? 0.24f : 0.14f;
+            bool matte = finish.Pigment == Grades.Charcoal || finish.Pigment == Grades.Frost;
+            float sheen = finish.Pigment == Grades.Ember ? 0.26f : finish.Pigment == Grades.WaxedObsidian ? 0.31f : finish.Pigment == Grades.BurnishedHoney ? 0.24f : 0.14f;
             // The non-short-circuit | adjusts every gloss property present; only when none exists
             // is the specular colour scaled instead.
             if (!(Sheen(coated, Glossiness, matte, sheen) | Sheen(coated, GlossMapScale, matte, sheen) |
@@ -253,7 +253,7 @@ internal static class Finishes
                 coated.EnableKeyword("_EMISSION");
                 coated.globalIlluminationFlags = MaterialGlobalIlluminationFlags.None;
             }
-            Texture frost = tier == 87 ? FrostGrain.Bind(coated) : null;
+            Texture frost = tier == Grades.FrostedSap ? FrostGrain.Bind(coated) : null;
             byTier[slot] = variant = new Variant {
                 Source = source, Coated = coated, Slot = slot, FrostSource = frost, GrainBound = grainBound
             };

@@ -9,8 +9,8 @@ namespace Pitchit {
 
 		internal Grade(string id,string name,string icon,int finish,Color hand,Color glaze,int amount,params Ingredient[] ingredients){
 			Prefab=id;Name=name;Icon=icon;Finish=finish;HandColor=hand;Glaze=glaze;Amount=amount;Ingredients=ingredients;
-			// Plain finishes 1 and 3 cannot be crafted.
-			Craftable=finish!=1&&finish!=3;
+			// Plain resin and sap finishes cannot be crafted.
+			Craftable=finish!=Grades.Resin&&finish!=Grades.Sap;
 		}
 		internal Grade(string id,string name,string icon,int finish,Color hand,Color glaze,Color emission,int amount,params Ingredient[] ingredients){
 			Prefab=id;Name=name;Icon=icon;Finish=finish;HandColor=hand;Glaze=glaze;Emission=emission;Amount=amount;Ingredients=ingredients;
@@ -26,8 +26,8 @@ namespace Pitchit {
 			// The finish encodes the basis and pigment: basis 2 with pigment 7 gives 23.
 			Prefab=basis.Prefab+"_"+berry;Name=label+" "+basis.Name;Icon=basis.Icon;Pigment=pigmentIndex;Finish=basis.Finish+3*pigmentIndex;
 			HandColor=hand;Glaze=glaze;AccentColor=accent;Amount=1;Craftable=true;Ingredients=new[]{new Ingredient(basis.Prefab,1),new Ingredient(berry,1)};
-			// Only pigment 7 glows, with a strength chosen by the basis finish.
-			if(pigmentIndex==7)Emission=basis.Finish==1?new Color(.011f,.026f,.052f):basis.Finish==2?new Color(.007f,.017f,.037f):new Color(.012f,.02f,.046f);
+			// Only the magecap pigment glows, with a strength chosen by the basis finish.
+			if(pigmentIndex==Grades.Magecap)Emission=basis.Finish==Grades.Resin?new Color(.011f,.026f,.052f):basis.Finish==Grades.Tar?new Color(.007f,.017f,.037f):new Color(.012f,.02f,.046f);
 		}
 	}
 }

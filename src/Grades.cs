@@ -114,7 +114,7 @@ namespace Pitchit
                 new Color(0.75f, 0.86f, 0.89f), new Color(0.60f, 0.71f, 0.76f), new Color(1.00f, 1.15f, 1.40f),
                 new Color(0.40f, 0.51f, 0.57f), new Color(0.87f, 0.99f, 1.23f),
                 new Color(0.62f, 0.63f, 0.70f), new Color(1.02f, 1.04f, 1.36f));
-            AddPigment(list, 7, "MushroomMagecap", "Magecap",
+            AddPigment(list, Magecap, "MushroomMagecap", "Magecap",
                 new Color(0.41f, 0.78f, 1.00f), new Color(0.26f, 0.55f, 0.79f), new Color(0.67f, 0.98f, 1.64f),
                 new Color(0.18f, 0.40f, 0.63f), new Color(0.55f, 0.82f, 1.48f),
                 new Color(0.28f, 0.44f, 0.71f), new Color(0.68f, 0.85f, 1.61f));

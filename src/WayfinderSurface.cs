@@ -640,9 +640,9 @@ internal static class WayfinderSurface
         // Only tiers whose grade exists and is marked GrainOnly get a mesh.
         var grade = Grades.ByFinish(tier);
         if (grade == null || !grade.GrainOnly) return null;
-        // Tiers 81 and 80 each get their own vertex colour; every other tier gets the third
-        // colour.
-        var base3 = tier == 81 ? new Color(1f, 0.35f, 0.055f, 1f) : tier == 80
+        // The orange and purple tiers each get their own vertex colour; every other tier gets the
+        // blue one.
+        var base3 = tier == Grades.WayfinderOrange ? new Color(1f, 0.35f, 0.055f, 1f) : tier == Grades.WayfinderPurple
             ? new Color(0.65f, 0.22f, 1f, 1f) : new Color(0.18f, 0.54f, 1f, 1f);
         var mesh = new Mesh { name = source.name + " (Pitchit independent glow)" };
         var colors = Enumerable.Repeat(base3, outVertices.Count).ToArray();
