@@ -41,10 +41,10 @@ namespace Pitchit
                 new Color(0.80f, 0.47f, 0.12f), new Color(1.015f, 1.012f, 1.008f), 4,
                 new Ingredient("Resin", 4)),
             new Grade("Pitchit_TarPitch", "Tar pitch", "tar_pitch.png", Tar,
-                new Color(0.30f, 0.25f, 0.22f), new Color(0.84f, 0.82f, 0.80f), BurnishedHoney,
+                new Color(0.30f, 0.25f, 0.22f), new Color(0.84f, 0.82f, 0.80f), 24,
                 new Ingredient("Resin", 4), new Ingredient("Tar", 2)),
             new Grade("Pitchit_SapPitch", "Sap pitch", "sap_pitch.png", Sap,
-                new Color(0.56f, 0.24f, 0.15f), new Color(1.07f, 0.83f, 0.76f), BurnishedHoney,
+                new Color(0.56f, 0.24f, 0.15f), new Color(1.07f, 0.83f, 0.76f), 24,
                 new Ingredient("Resin", 4), new Ingredient("Tar", 2), new Ingredient("Sap", 2))
         };
 
@@ -194,23 +194,23 @@ namespace Pitchit
             // becomes Resin 4, Sap 2, Wisp 1, plus one tint item.
             var wayfinder = new Grade("Pitchit_WayfinderBlue", "Wayfinder pitch: Neon Blue", "resin_pitch.png",
                 WayfinderBlue, new Color(0.14f, 0.64f, 0.99f), new Color(0.88f, 0.98f, 1.16f),
-                new Color(0.075f, 0.49f, 0.90f), BurnishedHoney,
+                new Color(0.075f, 0.49f, 0.90f), 24,
                 new Ingredient("Resin", 4), new Ingredient("Sap", 2), new Ingredient("Wisp", 1));
             list.Add(wayfinder);
             list.Add(new Grade("Pitchit_WayfinderPurple", "Wayfinder pitch: Neon Purple", "resin_pitch.png",
                 WayfinderPurple, new Color(0.72f, 0.30f, 0.90f), new Color(0.99f, 0.85f, 1.15f),
-                new Color(0.56f, 0.16f, 0.92f), BurnishedHoney, WithTint(wayfinder.Ingredients, new Ingredient("Thistle", 1))));
+                new Color(0.56f, 0.16f, 0.92f), 24, WithTint(wayfinder.Ingredients, new Ingredient("Thistle", 1))));
             list.Add(new Grade("Pitchit_WayfinderOrange", "Wayfinder pitch: Neon Orange", "resin_pitch.png",
                 WayfinderOrange, new Color(0.93f, 0.49f, 0.13f), new Color(1.15f, 0.94f, 0.77f),
-                new Color(0.93f, 0.24f, 0.038f), BurnishedHoney, WithTint(wayfinder.Ingredients, new Ingredient("Cloudberry", 1))));
+                new Color(0.93f, 0.24f, 0.038f), 24, WithTint(wayfinder.Ingredients, new Ingredient("Cloudberry", 1))));
             // Created here but appended only after the tar tints, so frosted and stonewash are the
             // last entries of All.
             var frosted = new Grade("Pitchit_FrostedSapPitch", "Sap pitch: Frosted", "sap_pitch.png",
                 FrostedSap, new Color(0.54f, 0.73f, 0.86f), new Color(0.72f, 1.08f, 1.68f),
-                BurnishedHoney, new Ingredient("Resin", 4), new Ingredient("Sap", 2));
+                24, new Ingredient("Resin", 4), new Ingredient("Sap", 2));
             var stone = new Grade("Pitchit_StonewashPitch", "Stonewash pitch", "resin_pitch.png",
                 Stonewash, new Color(0.84f, 0.84f, 0.79f), new Color(1.38f, 1.68f, 2.14f),
-                BurnishedHoney, new Ingredient(StonePowderPrefab, 4), new Ingredient("Resin", 4), new Ingredient("Iron", 1));
+                24, new Ingredient(StonePowderPrefab, 4), new Ingredient("Resin", 4), new Ingredient("Iron", 1));
             // first + i gives 82 to 86 for the five berries. A sixth would reach 87, the
             // FrostedSap value.
             AddDirect(list, Base[1], TarTintFirst,
