@@ -63,7 +63,7 @@ namespace Pitchit
         /// <summary>
         /// Returns null whenever loading failed. pattern must be 0 to 3.
         /// </summary>
-        internal static Texture2D GetOriginalMask(int pattern) { return Load() ? Masks[pattern] : (Texture2D)null; }
+        internal static Texture2D GetOriginalMask(int pattern) { return Load() ? Masks[pattern] : null; }
 
         private static bool Load()
         {
@@ -146,13 +146,13 @@ namespace Pitchit
             next = Time.unscaledTime + 0.1f;
             if (!EnvMan.instance) return;
             // A debug time override takes precedence over the real day fraction.
-            float intensity_ = GlowAt(EnvMan.instance.m_debugTimeOfDay ? EnvMan.instance.m_debugTime : EnvMan.instance.GetDayFraction());
-            if (intensity == intensity_) return;
+            float glow = GlowAt(EnvMan.instance.m_debugTimeOfDay ? EnvMan.instance.m_debugTime : EnvMan.instance.GetDayFraction());
+            if (intensity == glow) return;
             // True only when the glow crosses zero, from off to on or back. Only then is the
             // boundary refresh called.
-            bool receivers = (intensity > 0f) != (intensity_ > 0f);
-            intensity = intensity_;
-            WayfinderSurface.SetIntensity(intensity_);
+            bool receivers = (intensity > 0f) != (glow > 0f);
+            intensity = glow;
+            WayfinderSurface.SetIntensity(glow);
             if (receivers) Finishes.RefreshWayfinderBoundary();
             // Entries whose material was destroyed are skipped but stay in Active until Unbind or
             // Dispose.

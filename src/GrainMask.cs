@@ -121,7 +121,7 @@ internal static class GrainMask {
       // Example: strength 100 with gain 1.5 gives power 159 and half-width 0.53 + 0.095 × 0.69 ≈
       // 0.60 source pixels.
       float power = Mathf.Min(255f, strength * gain * 1.06f);
-      float width = .53f + .095f * Mathf.Clamp01((float)strength / 145f);
+      float width = .53f + .095f * Mathf.Clamp01(strength / 145f);
       // Covers the longest half-length of 1.53 with room to spare, in raster pixels.
       int radius = (int)Mathf.Ceil(2.1f * super);
       int sx = cx * super + super / 2, sy = cy * super + super / 2;

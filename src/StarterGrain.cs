@@ -76,10 +76,10 @@ namespace Pitchit
         /// </summary>
         private static bool SeenByLod(WearNTear w, MeshRenderer r)
         {
-            for (Transform t = r.transform; (bool)t; t = t.parent)
+            for (Transform t = r.transform; t; t = t.parent)
             {
                 LODGroup group = t.GetComponent<LODGroup>();
-                if ((bool)group && group.GetLODs().Any(l => Array.IndexOf(l.renderers, r) >= 0)) return true;
+                if (group && group.GetLODs().Any(l => Array.IndexOf(l.renderers, r) >= 0)) return true;
                 if (t == w.transform) break;
             }
             return false;
@@ -112,7 +112,7 @@ namespace Pitchit
             Matrix4x4 axis = w.transform.worldToLocalMatrix * r.transform.localToWorldMatrix;
             Matrix4x4 key = Moving.Contains(prefab) ? Matrix4x4.Scale(r.transform.lossyScale) : axis;
             if (Moving.Contains(prefab))
-                for (Transform a = r.transform; (bool)a && a != w.transform; a = a.parent)
+                for (Transform a = r.transform; a && a != w.transform; a = a.parent)
                     bandShift = bandShift + a.name.GetStableHashCode() + Quantize(a.localPosition).GetHashCode() & 3;
             var id = Tuple.Create(mesh, prefab, wood, Quantize(key.GetColumn(0)), Quantize(key.GetColumn(1)),
                 Quantize(key.GetColumn(2)));
@@ -293,11 +293,10 @@ namespace Pitchit
             // Only non-empty tracks become submeshes; Pattern records which track each submesh
             // came from.
             int[] slots = Enumerable.Range(0, 4).Where(i => tracks[i].Count > 0).ToArray();
-            Mesh island_ = new Mesh { name = src.name + " (Pitchit starter wood)" };
-            island_.vertices = vs.ToArray();
-            island_.normals = ns.ToArray();
-            island_.subMeshCount = slots.Length;
-            Mesh m = island_;
+            Mesh m = new Mesh { name = src.name + " (Pitchit starter wood)" };
+            m.vertices = vs.ToArray();
+            m.normals = ns.ToArray();
+            m.subMeshCount = slots.Length;
             for (int s = 0; s < slots.Length; s++) m.SetTriangles(tracks[slots[s]], s, false);
             // Source bounds cover every overlay vertex, since the overlay reuses a subset of the
             // source positions.

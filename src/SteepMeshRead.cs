@@ -7,7 +7,6 @@
  */
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -19,13 +18,11 @@ namespace Pitchit
         /// <summary>
         /// One attribute's storage format and the raw bytes of the stream holding it.
         /// </summary>
-        [StructLayout(LayoutKind.Auto)]
         private struct Attr
         {
             public VertexAttributeFormat f;
             public byte[] bytes;
         }
-        [StructLayout(LayoutKind.Auto)]
         private struct Streams
         {
             /// <summary>

@@ -92,7 +92,7 @@ internal static class WayfinderSurface
         /// </summary>
         internal bool UsingDeferred;
         internal MotionVectorGenerationMode DeferredMotion;
-        internal readonly List<UnityEngine.LODGroup> NativeLods = [];
+        internal readonly List<LODGroup> NativeLods = [];
 
         /// <summary>
         /// True while the source still carries every copy this layer put on it. Slots whose
@@ -177,7 +177,7 @@ internal static class WayfinderSurface
 
     // GetLODs returns a copy, so rebuild the renderer arrays and submit them
     // with SetLODs. The glow joins only the LOD levels that hold its source.
-    private static bool SetLodMembership(UnityEngine.LODGroup group,
+    private static bool SetLodMembership(LODGroup group,
         MeshRenderer source, MeshRenderer glow, bool attach)
     {
         // Example, attach: LODs [[src], [src], [other]] become [[src, glow], [src, glow],
@@ -557,7 +557,7 @@ internal static class WayfinderSurface
             // is culled together with its source.
             for (var parent = source.transform; parent; parent = parent.parent)
             {
-                var group = parent.GetComponent<UnityEngine.LODGroup>();
+                var group = parent.GetComponent<LODGroup>();
                 if (group && SetLodMembership(group, source, glow, attach: true))
                 {
                     layer.NativeLods.Add(group);
