@@ -181,13 +181,13 @@ namespace Pitchit
             if (isBeam && (native.vertexCount != 66 || native.name != "Cube_Cube_Material")) return null;
             // Maps filter-local points into the piece's own space. It is stored as PieceMatrix and
             // also hashed into the cache key.
-            Matrix4x4 world = w.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
-            var key = Tuple.Create(native, prefab, direct, Hash(world.GetColumn(0)), Hash(world.GetColumn(1)), Hash(world.GetColumn(2)));
+            Matrix4x4 toPiece = w.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+            var key = Tuple.Create(native, prefab, direct, Hash(toPiece.GetColumn(0)), Hash(toPiece.GetColumn(1)), Hash(toPiece.GetColumn(2)));
             if (Layouts.TryGetValue(key, out var value)) return value;
             try
             {
-                value = isWall ? WallLayout.Build(native, world, prefab) : Build(native, world, isFloor, isStair, direct);
-                if (value != null) { value.PieceMatrix = world; value.HorizontalFloor = isFloor; }
+                value = isWall ? WallLayout.Build(native, toPiece, prefab) : Build(native, toPiece, isFloor, isStair, direct);
+                if (value != null) { value.PieceMatrix = toPiece; value.HorizontalFloor = isFloor; }
             }
             catch (Exception ex) { Plugin.Warn("Paired Wayfinder mesh bypass for " + native.name + ": " + ex.Message); }
             Layouts[key] = value; return value;
@@ -201,9 +201,9 @@ namespace Pitchit
             // the fifth keeps its triangles but is marked -1 and gets no overlay.
             if (floor && directFloor < 0)
             {
-                Mesh individually = FloorBoards.Split(native);
-                if (!individually || individually.subMeshCount != 5) return null;
-                for (int i = 0; i < 5; i++) { submeshes.Add(individually.GetTriangles(i)); pattern.Add(i < 4 ? i : -1); }
+                Mesh split = FloorBoards.Split(native);
+                if (!split || split.subMeshCount != 5) return null;
+                for (int i = 0; i < 5; i++) { submeshes.Add(split.GetTriangles(i)); pattern.Add(i < 4 ? i : -1); }
             }
             else if (stair && (name == "wood_stair_new" || name == "wood_stair_worn"))
             {
@@ -268,13 +268,13 @@ namespace Pitchit
                     Mathf.Abs(axis.y) > .8f ? new Vector3(.92f, 0, .32f) : new Vector3(.72f, .37f, .71f), axis).normalized;
                 if (cross.sqrMagnitude < .1f) return null;
                 float[] d = indices.Select(i => Vector3.Dot(piece[i] - center, axis)).ToArray(), c = indices.Select(i => Vector3.Dot(piece[i] - center, cross)).ToArray();
-                float w = d.Max() - d.Min(), x = c.Max() - c.Min();
+                float length = d.Max() - d.Min(), width = c.Max() - c.Min();
                 // A board must be at least 0.3 long, 0.06 wide and 1.23 times longer than wide.
-                if (w < .3f || x < .06f || w < x * 1.23f) return null;
+                if (length < .3f || width < .06f || length < width * 1.23f) return null;
                 // u runs 0 to 1 across the board and v runs 0 to 1 along it. For a board 2 long, a
                 // vertex at d = -1 gets v = 0 and one at d = 1 gets v = 1.
                 for (int i = 0; i < indices.Length; i++)
-                    uv[indices[i]] = new Vector2((c[i] - c.Min()) / x, (d[i] - d.Min()) / w);
+                    uv[indices[i]] = new Vector2((c[i] - c.Min()) / width, (d[i] - d.Min()) / length);
             }
             if (stair && submeshes.Count == 6 && (nextStep != 4 || nextLeaf != 2)) return null;
             Mesh mesh = UnityEngine.Object.Instantiate(native);

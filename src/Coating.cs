@@ -183,9 +183,9 @@ internal static class Coating
         if (!inv.ContainsItem(item) || item.m_stack < 1) return;
         GameObject g = p.GetHoverObject();
         WearNTear w = g ? g.GetComponentInParent<WearNTear>() : null;
-        Grade captured = Grades.Get(item);
-        if (!EligibleFor(w, captured.Finish) || !Targeted(w, p)) {
-            Say(p, captured.GrainOnly
+        Grade grade = Grades.Get(item);
+        if (!EligibleFor(w, grade.Finish) || !Targeted(w, p)) {
+            Say(p, grade.GrainOnly
                 ? "Aim at a nearby player-built wooden piece that supports Wayfinder."
                 : "Aim at a nearby player-built wooden piece that supports this coating.");
             return;

@@ -112,15 +112,15 @@ internal static class Finishes
                     if (!steepStarter || !StarterGrain.NativeVisible(w, r)) continue;
                 }
                 // For other single-material wood renderers, an authored layout overlay is tried
-                // next, using the landscape mapping for walls, half beams and long posts.
+                // next; on walls, half beams and long posts the glow joins the native LOD groups.
                 if (!steepStarter && band >= 0 && mats.Length == 1 && IsWood(mats[0]) &&
                     AuthoredGrain.CanBind(mats[0])) {
                     MeshFilter itemFilter = r.GetComponent<MeshFilter>();
                     AuthoredGrain.Layout layout = AuthoredGrain.Find(w, zdo.GetPrefab(), itemFilter);
                     if (layout != null) {
-                        bool landScale = WallLayout.Handles(zdo.GetPrefab()) ||
+                        bool useNativeLod = WallLayout.Handles(zdo.GetPrefab()) ||
                             zdo.GetPrefab() == AuthoredGrain.HalfBeam || zdo.GetPrefab() == AuthoredGrain.LongPost;
-                        if (WayfinderSurface.TryAttach(r, layout, tier, band, landScale) is { } applied) {
+                        if (WayfinderSurface.TryAttach(r, layout, tier, band, useNativeLod) is { } applied) {
                             visual.Overlays.Add(applied);
                             continue;
                         }

@@ -42,9 +42,9 @@ namespace Pitchit {
 				Vector3 size=max-min;float center=(max.x+min.x)*.5f;
 				// The one crosswise plank (about 2 wide in x) goes to submesh 4. Every other plank
 				// must match a centre, and no band may be used twice.
-				bool plank2=size.x>1.8f&&size.x<2.1f&&size.z>.25f&&size.z<.4f&&min.y<52.48f&&max.y<52.58f;
-				int band=plank2?4:Closest(center);
-				if(!plank2&&(size.x<.44f||size.x>.56f||size.z<1.94f||size.z>2.04f||min.y<52.52f||max.y>52.65f||Mathf.Abs(center-Centers[band])>.05f))return null;
+				bool crosswise=size.x>1.8f&&size.x<2.1f&&size.z>.25f&&size.z<.4f&&min.y<52.48f&&max.y<52.58f;
+				int band=crosswise?4:Closest(center);
+				if(!crosswise&&(size.x<.44f||size.x>.56f||size.z<1.94f||size.z>2.04f||min.y<52.52f||max.y>52.65f||Mathf.Abs(center-Centers[band])>.05f))return null;
 				if(used[band])return null;bands[part]=band;used[band]=true;
 			}
 			for(int i=0;i<triangles.Length;i+=3){

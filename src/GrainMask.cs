@@ -131,8 +131,8 @@ internal static class GrainMask {
           // projected onto the stroke axes.
           float px = (xx + .5f) / super - (cx + .5f), py = (yy + .5f) / super - (cy + .5f);
           float u = px * along.x + py * along.y, v = px * across.x - py * across.y;
-          var endurance = u < 0f ? endA : endB;
-          float endRadius = Mathf.Abs(u) / endurance, gateRadius = Mathf.Abs(v) / width;
+          var halfLength = u < 0f ? endA : endB;
+          float endRadius = Mathf.Abs(u) / halfLength, gateRadius = Mathf.Abs(v) / width;
           // Pixels outside the footprint are skipped. Inside it, each axis fades from full at
           // about 30% of its radius to zero at the edge, and the two fades multiply.
           if (endRadius >= 1f || gateRadius >= 1f) continue;
@@ -234,7 +234,7 @@ internal static class GrainMask {
       float low=Mathf.Max(.006f,strong[Math.Max(0,strong.Count-(int)(l.Length*.110f))]), high=Mathf.Max(low+.006f,strong[(int)((strong.Count-1)*.980f)]);
       var candidate=new byte[l.Length]; var group=new byte[l.Length]; var direction=new byte[l.Length]; var evidence8=new byte[l.Length]; long power=0;
       for (int i=0;i<l.Length;i++) { byte e=(byte)Mathf.RoundToInt(Mathf.Clamp01((score[i]-low)/(high-low))*255f); evidence8[i]=e; power+=e; }
-      int group512=Math.Max(12,Math.Min(W,H)/5);
+      int cellLength=Math.Max(12,Math.Min(W,H)/5);
       for (int y=margin;y<H-margin;y++) for (int x=margin;x<W-margin;x++) {
         // Looks for fainter grooves beside the strong ones: a pixel whose own byte is 112 or more,
         // or that has a direct neighbour at 172 or more, is skipped. Only this pass sets
@@ -242,23 +242,23 @@ internal static class GrainMask {
         int i=y*W+x; if (evidence8[i]>=112 || evidence8[i-1]>=172 || evidence8[i+1]>=172 || evidence8[i-W]>=172 || evidence8[i+W]>=172) continue;
         float best=0f; int bestDirection=-1;
         for (int k=0;k<normals.Length;k++) { int n=normals[k],t=tangents[k]; float center=SoftTrough(i,n); if (center==0f) continue;
-          int track=0, details=0; float energy=0f;
+          int before=0, after=0; float energy=0f;
           for (int o=-5;o<=5;o++) { if (o==0) continue; int j=i+o*t; float d=Mathf.Max(SoftTrough(j,n),.72f*Mathf.Max(SoftTrough(j-n,n),SoftTrough(j+n,n)));
-            if (d>=.0028f) { if (o<0) track++; else details++; energy+=d; } }
+            if (d>=.0028f) { if (o<0) before++; else after++; energy+=d; } }
           // Needs at least 3 dip samples on each side among the 10 tangent neighbours; net is the
           // centre depth capped by energy/8.
-          if (track<3 || details<3) continue;
+          if (before<3 || after<3) continue;
           float net=Mathf.Min(center,energy*.125f); if (net>best) { best=net; bestDirection=k; }
         }
         if (best<.00315f) continue;
         float along=bestDirection==2 ? (x+y)*.7071f : bestDirection==1 ? y : bestDirection==0 ? x : (x-y)*.7071f + W;
         float across=bestDirection==2 ? (x-y)*.7071f + W : bestDirection==1 ? x : bestDirection==0 ? y : (x+y)*.7071f;
-        // Buckets pixels into cells group512 long and 1.5×group512 wide using direction-dependent
-        // coordinates. The cell hash plus the long index, masked to 0..3, gives the band, so bands
-        // change in blocks.
-        int broadGroup=Mathf.FloorToInt(along/group512);
-        int width=Mathf.FloorToInt(across/(1.5f*group512));
-        group[i]=(byte)(((int)Mix((uint)(width*unchecked((int)0x9e3779b9)) ^ (uint)(bestDirection*unchecked((int)0xc2b2ae35))) + broadGroup) & 3);
+        // Buckets pixels into cells cellLength long and 1.5×cellLength wide using
+        // direction-dependent coordinates. The cell hash plus the long index, masked to 0..3,
+        // gives the band, so bands change in blocks.
+        int alongCell=Mathf.FloorToInt(along/cellLength);
+        int acrossCell=Mathf.FloorToInt(across/(1.5f*cellLength));
+        group[i]=(byte)(((int)Mix((uint)(acrossCell*unchecked((int)0x9e3779b9)) ^ (uint)(bestDirection*unchecked((int)0xc2b2ae35))) + alongCell) & 3);
         direction[i]=(byte)bestDirection;
         // Values of best from 0.00315 to 0.0035 map to strengths 22..37, then rise linearly to 225
         // at 0.0385; for example, best 0.021 gives 131.

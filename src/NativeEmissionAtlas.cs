@@ -17,17 +17,17 @@ internal static class NativeEmissionAtlas {
     // coverage is too small. Indices are read in triples.
     if (uv.Length != projected.Length || indices.Length == 0 || !authored) return null;
     var coverage = new byte[Size * Size];
-    var age = new float[coverage.Length];
+    var area = new float[coverage.Length];
     int covered = 0; byte max = 0;
     for (int t = 0; t < indices.Length; t += 3) {
       int ia = indices[t], ib = indices[t + 1], ic = indices[t + 2];
       var a = uv[ia]; var b = uv[ib]; var c = uv[ic];
       var ra = projected[ia]; var rb = projected[ib]; var rc = projected[ic];
       float det = Cross(b - a, c - a);
-      float oldDet = Mathf.Abs(Cross(rb - ra, rc - ra));
-      // det is twice the signed UV area and oldDet twice the projected area; degenerate triangles
-      // are skipped.
-      if (Mathf.Abs(det) < 1e-7f || oldDet < 1e-6f) continue;
+      float projectedDet = Mathf.Abs(Cross(rb - ra, rc - ra));
+      // det is twice the signed UV area and projectedDet twice the projected area; degenerate
+      // triangles are skipped.
+      if (Mathf.Abs(det) < 1e-7f || projectedDet < 1e-6f) continue;
       float minU = Mathf.Min(a.x, Mathf.Min(b.x, c.x)); float maxU = Mathf.Max(a.x, Mathf.Max(b.x, c.x));
       float minV = Mathf.Min(a.y, Mathf.Min(b.y, c.y)); float maxV = Mathf.Max(a.y, Mathf.Max(b.y, c.y));
       if (maxU - minU > 1.5f || maxV - minV > 1.5f || Mathf.Max(Mathf.Max(Mathf.Abs(minU), Mathf.Abs(maxU)), Mathf.Max(Mathf.Abs(minV), Mathf.Abs(maxV))) > 8f)
@@ -50,11 +50,11 @@ internal static class NativeEmissionAtlas {
             // The small negative tolerance keeps texels on shared edges.
             if (Mathf.Min(gamma, Mathf.Min(alpha, beta)) < -.002f) continue;
             int atlasIndex = py * Size + px;
-            // age holds the projected area of the triangle that last wrote this texel. Only a
+            // area holds the projected area of the triangle that last wrote this texel. Only a
             // strictly larger area overwrites it, and covered counts first writes.
-            if (age[atlasIndex] >= oldDet) continue;
-            if (age[atlasIndex] == 0f) covered++;
-            age[atlasIndex] = oldDet;
+            if (area[atlasIndex] >= projectedDet) continue;
+            if (area[atlasIndex] == 0f) covered++;
+            area[atlasIndex] = projectedDet;
             Vector2 scene = ra * gamma + rb * alpha + rc * beta;
             // Samples the mask's red channel at the interpolated projected coordinate, clamped to
             // 0..1.

@@ -109,8 +109,8 @@ namespace Pitchit
                 if (Finishes.IsWood(mats[i]) && AuthoredGrain.CanBind(mats[i])) wood |= 1 << i;
             if (wood == 0) return null;
             // Maps the renderer's mesh space into the piece root's space.
-            Matrix4x4 axis = w.transform.worldToLocalMatrix * r.transform.localToWorldMatrix;
-            Matrix4x4 key = Moving.Contains(prefab) ? Matrix4x4.Scale(r.transform.lossyScale) : axis;
+            Matrix4x4 toPiece = w.transform.worldToLocalMatrix * r.transform.localToWorldMatrix;
+            Matrix4x4 key = Moving.Contains(prefab) ? Matrix4x4.Scale(r.transform.lossyScale) : toPiece;
             if (Moving.Contains(prefab))
                 for (Transform a = r.transform; a && a != w.transform; a = a.parent)
                     bandShift = bandShift + a.name.GetStableHashCode() + Quantize(a.localPosition).GetHashCode() & 3;
@@ -183,11 +183,11 @@ namespace Pitchit
             return groups.Values.Select(g => g.ToArray()).ToList();
         }
 
-        private static AuthoredGrain.Layout Build(Mesh src, int prefab, int woodSlots, Matrix4x4 axis)
+        private static AuthoredGrain.Layout Build(Mesh src, int prefab, int woodSlots, Matrix4x4 toPiece)
         {
             // A near-singular transform would flatten the part and break the axis and face math
             // below.
-            if (Mathf.Abs(axis.determinant) < 1e-5f) return null;
+            if (Mathf.Abs(toPiece.determinant) < 1e-5f) return null;
             Vector3[] positions, normals;
             int[][] readback = null;
             if (src.isReadable)
@@ -199,7 +199,7 @@ namespace Pitchit
             if (normals.Length != positions.Length) return null;
             // Positions in the piece root's space, used for all axis, extent and face tests; the
             // output mesh keeps the original positions.
-            Vector3[] world = positions.Select(axis.MultiplyPoint3x4).ToArray();
+            Vector3[] piece = positions.Select(toPiece.MultiplyPoint3x4).ToArray();
             List<int[]> groups = new List<int[]>();
             for (int i = 0; i < src.subMeshCount; i++)
             {
@@ -212,7 +212,7 @@ namespace Pitchit
                 // Other pieces try slices first and fall back to Islands when Parts returns null.
                 List<int[]> sub = prefab == Fence ? Parts(t, 52, 192) :
                     prefab == FenceGate || prefab == Stake ? null : Parts(t, 66, 132);
-                groups.AddRange(sub ?? Islands(t, world));
+                groups.AddRange(sub ?? Islands(t, piece));
             }
             if (groups.Count == 0 || groups.Count > 36) return null;
             // Ordering by lowest vertex index makes part order, and so track assignment, the same
@@ -228,8 +228,8 @@ namespace Pitchit
             {
                 int[] tris = groups[g];
                 int[] island = tris.Distinct().ToArray();
-                Vector3 min = island.Select(i => world[i]).Aggregate(Vector3.Min);
-                Vector3 max = island.Select(i => world[i]).Aggregate(Vector3.Max);
+                Vector3 min = island.Select(i => piece[i]).Aggregate(Vector3.Min);
+                Vector3 max = island.Select(i => piece[i]).Aggregate(Vector3.Max);
                 Vector3 extent = max - min;
                 Vector3 center = (min + max) * .5f;
                 // Floors take their grain along forward. Other parts start from their longest
@@ -244,7 +244,7 @@ namespace Pitchit
                         Vector3 next = Vector3.zero;
                         foreach (int i in island)
                         {
-                            Vector3 local = world[i] - center;
+                            Vector3 local = piece[i] - center;
                             next += local * Vector3.Dot(local, along);
                         }
                         // An island symmetric around its center along the current axis gives a
@@ -260,7 +260,7 @@ namespace Pitchit
                 for (int t = 0; t < tris.Length; t += 3)
                 {
                     int a = tris[t], b = tris[t + 1], c = tris[t + 2];
-                    Vector3 face = Vector3.Cross(world[b] - world[a], world[c] - world[a]).normalized;
+                    Vector3 face = Vector3.Cross(piece[b] - piece[a], piece[c] - piece[a]).normalized;
                     // Skips degenerate triangles, whose normalized cross product is zero, and
                     // faces nearly facing along the grain. On floors it also skips any face that
                     // isn't close to horizontal.
@@ -268,13 +268,12 @@ namespace Pitchit
                         IsFloor(prefab) && Mathf.Abs(face.y) < .94f) continue;
                     Vector3 alongFace = Vector3.ProjectOnPlane(along, face).normalized;
                     Vector3 across = Vector3.Cross(face, alongFace).normalized;
-                    float[] u = island.Select(i => Vector3.Dot(world[i] - center, alongFace)).ToArray();
-                    float[] v = island.Select(i => Vector3.Dot(world[i] - center, across)).ToArray();
-                    // low and lenU are the part's range across the grain; loU and lenV are its
-                    // range along it.
-                    float low = v.Min(), lenU = v.Max() - low, loU = u.Min(), lenV = u.Max() - loU;
+                    float[] u = island.Select(i => Vector3.Dot(piece[i] - center, alongFace)).ToArray();
+                    float[] v = island.Select(i => Vector3.Dot(piece[i] - center, across)).ToArray();
+                    // The part's range across the grain and along it.
+                    float acrossMin = v.Min(), acrossLength = v.Max() - acrossMin, alongMin = u.Min(), alongLength = u.Max() - alongMin;
                     // Parts thinner than 0.025 across or shorter than 0.06 along get no overlay.
-                    if (lenU < .025f || lenV < .06f) continue;
+                    if (acrossLength < .025f || alongLength < .06f) continue;
                     foreach (int i in new[] { a, b, c })
                     {
                         // Each kept triangle gets three new vertices, so the overlay mesh shares
@@ -282,10 +281,10 @@ namespace Pitchit
                         track.Add(vs.Count);
                         vs.Add(positions[i]);
                         ns.Add(normals[i]);
-                        Vector3 o = world[i] - center;
+                        Vector3 o = piece[i] - center;
                         // x runs 0..1 across the part and y 0..1 along it. For an across range of
                         // -0.05..0.05, a vertex at 0 gets x = 0.05 / 0.1 = 0.5.
-                        st.Add(new Vector2((Vector3.Dot(o, across) - low) / lenU, (Vector3.Dot(o, alongFace) - loU) / lenV));
+                        st.Add(new Vector2((Vector3.Dot(o, across) - acrossMin) / acrossLength, (Vector3.Dot(o, alongFace) - alongMin) / alongLength));
                     }
                 }
             }
@@ -306,7 +305,7 @@ namespace Pitchit
                 Mesh = m,
                 Pattern = slots,
                 Overlay = st.ToArray(),
-                PieceMatrix = axis,
+                PieceMatrix = toPiece,
                 HorizontalFloor = IsFloor(prefab),
                 SurfaceSlots = woodSlots,
                 MovesWithLeaf = Moving.Contains(prefab)

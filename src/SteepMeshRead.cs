@@ -20,7 +20,7 @@ namespace Pitchit
         /// </summary>
         private struct Attr
         {
-            public VertexAttributeFormat f;
+            public VertexAttributeFormat format;
             public byte[] bytes;
         }
         private struct Streams
@@ -99,7 +99,7 @@ namespace Pitchit
 
         private static float Norm(int at, ref Attr a)
         {
-            switch (a.f)
+            switch (a.format)
             {
                 case VertexAttributeFormat.Float32: return BitConverter.ToSingle(a.bytes, at);
                 case VertexAttributeFormat.Float16:
@@ -133,10 +133,10 @@ namespace Pitchit
             int stream = mesh.GetVertexAttributeStream(attr);
             int offset = mesh.GetVertexAttributeOffset(attr);
             int stride = mesh.GetVertexBufferStride(stream);
-            a.f = mesh.GetVertexAttributeFormat(attr);
-            int width = a.f == VertexAttributeFormat.Float32 ? 4 :
-                a.f == VertexAttributeFormat.Float16 || a.f == VertexAttributeFormat.SNorm16 ? 2 :
-                a.f == VertexAttributeFormat.SNorm8 ? 1 : 0;
+            a.format = mesh.GetVertexAttributeFormat(attr);
+            int width = a.format == VertexAttributeFormat.Float32 ? 4 :
+                a.format == VertexAttributeFormat.Float16 || a.format == VertexAttributeFormat.SNorm16 ? 2 :
+                a.format == VertexAttributeFormat.SNorm8 ? 1 : 0;
             // Unknown formats get width 0. The three components must also fit inside one vertex
             // stride.
             if (width == 0 || offset < 0 || offset + 3 * width > stride) return null;

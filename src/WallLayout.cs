@@ -43,7 +43,7 @@ internal static class WallLayout
       groups[board].Add(tris[i]); groups[board].Add(tris[i + 1]); groups[board].Add(tris[i + 2]);
     }
     var frame = new List<int>();
-    var plankTris = new List<Board>();
+    var planks = new List<Board>();
     foreach (var boardTris in groups)
     {
       // Each block must use all 66 of its vertices.
@@ -57,10 +57,10 @@ internal static class WallLayout
       var upright = size.y > size.x * 1.35f;
       var horizontal = size.x > size.y * 1.45f;
       if (!upright && !horizontal) return null;
-      var clamps = new List<int>();
-      var longFaces = new List<int>();
-      var topBottom = false;
-      var sideFaces = false;
+      var faces = new List<int>();
+      var frameFaces = new List<int>();
+      var front = false;
+      var back = false;
       for (var i = 0; i < boardTris.Count; i += 3)
       {
         var a = boardTris[i];
@@ -69,31 +69,31 @@ internal static class WallLayout
         var normal = Vector3.Cross(xyz[b] - xyz[a], xyz[c] - xyz[a]).normalized;
         // Triangles that face along z become the board's own submesh, and all others go to the
         // shared frame.
-        var faceUpright = Mathf.Abs(normal.z) > 0.95f;
-        (faceUpright ? clamps : longFaces).Add(a);
-        (faceUpright ? clamps : longFaces).Add(b);
-        (faceUpright ? clamps : longFaces).Add(c);
-        topBottom |= normal.z > 0.95f;
-        sideFaces |= normal.z < -0.95f;
+        var facesZ = Mathf.Abs(normal.z) > 0.95f;
+        (facesZ ? faces : frameFaces).Add(a);
+        (facesZ ? faces : frameFaces).Add(b);
+        (facesZ ? faces : frameFaces).Add(c);
+        front |= normal.z > 0.95f;
+        back |= normal.z < -0.95f;
       }
       // Both +z and -z faces must be present.
-      if (!topBottom || !sideFaces) return null;
-      frame.AddRange(longFaces);
-      plankTris.Add(new Board { Faces = clamps.ToArray(), Upright = upright, Min = min,
+      if (!front || !back) return null;
+      frame.AddRange(frameFaces);
+      planks.Add(new Board { Faces = faces.ToArray(), Upright = upright, Min = min,
         Size = size, X = (min.x + max.x) * .5f, Y = (min.y + max.y) * .5f });
     }
-    if (plankTris.Count(b => b.Upright) != 4) return null;
+    if (planks.Count(b => b.Upright) != 4) return null;
     // Upright boards come first, ordered left to right by X, then horizontal boards ordered bottom
     // to top by Y.
-    var boards2 = plankTris.OrderByDescending(b => b.Upright).ThenBy(b => b.Upright ? b.X : b.Y).ToArray();
+    var ordered = planks.OrderByDescending(b => b.Upright).ThenBy(b => b.Upright ? b.X : b.Y).ToArray();
     var submeshes = new List<int[]>();
     var remap = new List<int>();
     var overlay = uv.ToList();
-    foreach (var board in boards2)
+    foreach (var board in ordered)
     {
       var local = new Dictionary<int, int>();
-      var local_tris = new int[board.Faces.Length];
-      for (var i = 0; i < local_tris.Length; i++)
+      var localTris = new int[board.Faces.Length];
+      for (var i = 0; i < localTris.Length; i++)
       {
         var source = board.Faces[i];
         if (!local.TryGetValue(source, out var index))
@@ -109,9 +109,9 @@ internal static class WallLayout
           // boards. A vertex at the box centre gets (0.5, 0.5).
           overlay.Add(board.Upright ? new Vector2(p.x / s.x, p.y / s.y) : new Vector2(p.y / s.y, p.x / s.x));
         }
-        local_tris[i] = index;
+        localTris[i] = index;
       }
-      submeshes.Add(local_tris);
+      submeshes.Add(localTris);
     }
     if (frame.Count > 0) submeshes.Add(frame.ToArray());
     var sm = new Mesh { name = mesh.name + " (Pitchit authored Wayfinder wall)",
@@ -142,7 +142,7 @@ internal static class WallLayout
       sm.SetTriangles(submeshes[s], s, false);
       // With four upright and two horizontal boards the pattern is 0,1,2,3,0,1, and the frame gets
       // -1.
-      pattern[s] = s < boards2.Length ? s % 4 : -1;
+      pattern[s] = s < ordered.Length ? s % 4 : -1;
     }
     sm.bounds = mesh.bounds;
     return new AuthoredGrain.Layout { Mesh = sm, Pattern = pattern, Overlay = overlay.ToArray() };

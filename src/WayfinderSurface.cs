@@ -61,7 +61,7 @@ internal static class WayfinderSurface
     /// Current glow strength. Materials created later read it so they match the ones that already
     /// exist.
     /// </summary>
-    private static float value;
+    private static float intensity;
 
     internal static int ObjectCount => Active.Count;
     internal static int MeshCount => Geometry.Count;
@@ -334,7 +334,7 @@ internal static class WayfinderSurface
         };
         // The copy is faded to the current strength immediately; SetIntensity keeps it updated
         // after that.
-        FadeDeformation(source, copy, value);
+        FadeDeformation(source, copy, intensity);
         Substrates.Add(source, copy);
         return copy;
     }
@@ -383,7 +383,7 @@ internal static class WayfinderSurface
         material.mainTextureOffset = Vector2.zero;
         // Standard and G-buffer materials are given different values for this shader property.
         material.SetFloat("_PitchitSlopeBias", deferred ? 0.005f : 0.002f);
-        SetAlpha(material, value);
+        SetAlpha(material, intensity);
         return palette[pattern] = material;
     }
 
@@ -399,16 +399,16 @@ internal static class WayfinderSurface
     /// Pushes the new strength to every live copy and palette material. Entries whose objects have
     /// been destroyed are skipped rather than removed.
     /// </summary>
-    internal static void SetIntensity(float a)
+    internal static void SetIntensity(float strength)
     {
-        value = a;
+        intensity = strength;
         foreach (var pair in Substrates)
             if (pair.Key && pair.Value)
-                FadeDeformation(pair.Key, pair.Value, a);
+                FadeDeformation(pair.Key, pair.Value, strength);
         foreach (var material in Materials)
-            if (material) SetAlpha(material, a);
+            if (material) SetAlpha(material, strength);
         foreach (var material in DeferredMaterials)
-            if (material) SetAlpha(material, a);
+            if (material) SetAlpha(material, strength);
     }
 
     internal static void Tick()
@@ -420,34 +420,34 @@ internal static class WayfinderSurface
         // With no game camera, camera stays null and UpdateLayer hides every glow.
         var camera = GameCamera.instance
             ? GameCamera.instance.GetComponent<Camera>() : null;
-        foreach (var item in Active)
-            UpdateLayer(item, camera);
+        foreach (var layer in Active)
+            UpdateLayer(layer, camera);
     }
 
-    private static void UpdateLayer(Layer item, Camera camera)
+    private static void UpdateLayer(Layer layer, Camera camera)
     {
-        if (!item.Glow) return;
+        if (!layer.Glow) return;
         // The G-buffer materials are used only with an HDR camera in
         // deferred shading.
-        var usingDeferred = item.Deferred != null && camera &&
+        var usingDeferred = layer.Deferred != null && camera &&
             camera!.allowHDR && camera.actualRenderingPath == RenderingPath.DeferredShading;
         // Motion vector mode is switched together with the materials: deferred uses the mode
         // chosen at attach time, and forward forces no motion.
-        if (usingDeferred != item.UsingDeferred)
+        if (usingDeferred != layer.UsingDeferred)
         {
-            item.Glow!.sharedMaterials = usingDeferred ? item.Deferred! : item.Standard!;
-            item.Glow.motionVectorGenerationMode =
-                usingDeferred ? item.DeferredMotion : MotionVectorGenerationMode.ForceNoMotion;
-            item.UsingDeferred = usingDeferred;
+            layer.Glow!.sharedMaterials = usingDeferred ? layer.Deferred! : layer.Standard!;
+            layer.Glow.motionVectorGenerationMode =
+                usingDeferred ? layer.DeferredMotion : MotionVectorGenerationMode.ForceNoMotion;
+            layer.UsingDeferred = usingDeferred;
         }
 
         // The glow shows above the fade threshold while its source is
         // visible, still bound to its substrate and within range.
-        item.Glow!.enabled = value > 0.06f && camera && item.Source &&
-            item.Source!.enabled && !item.Source.forceRenderingOff &&
-            item.Source.gameObject.activeInHierarchy &&
-            item.HasBoundSubstrate() &&
-            (item.Source.bounds.center - camera.transform.position).sqrMagnitude <= MaxDistanceSquared;
+        layer.Glow!.enabled = intensity > 0.06f && camera && layer.Source &&
+            layer.Source!.enabled && !layer.Source.forceRenderingOff &&
+            layer.Source.gameObject.activeInHierarchy &&
+            layer.HasBoundSubstrate() &&
+            (layer.Source.bounds.center - camera.transform.position).sqrMagnitude <= MaxDistanceSquared;
     }
 
     internal static Layer? TryAttach(MeshRenderer source, AuthoredGrain.Layout layout, int tier,
@@ -494,10 +494,10 @@ internal static class WayfinderSurface
         glow.sharedMaterials = materials;
         // G-buffer materials are built except for horizontal floors with no surface slots, and
         // only when the deferred shader loaded. A single missing one drops the whole deferred set.
-        var semantic = (!layout.HorizontalFloor || layout.SurfaceSlots != 0) && DeferredReady()
+        var deferred = (!layout.HorizontalFloor || layout.SurfaceSlots != 0) && DeferredReady()
             ? layout.Pattern.Where(k => k >= 0).Select(k => MaterialFor(k + startingBand & 3, true)!).ToArray()
             : null;
-        if (semantic != null && semantic.Any(m => !m)) semantic = null;
+        if (deferred != null && deferred.Any(m => !m)) deferred = null;
         glow.shadowCastingMode = ShadowCastingMode.Off;
         glow.receiveShadows = false;
         glow.lightProbeUsage = LightProbeUsage.Off;
@@ -513,7 +513,7 @@ internal static class WayfinderSurface
             Source = source,
             Glow = glow,
             Standard = materials,
-            Deferred = semantic,
+            Deferred = deferred,
             DeferredMotion = layout.MovesWithLeaf
                 ? MotionVectorGenerationMode.Object : MotionVectorGenerationMode.Camera
         };
@@ -585,10 +585,10 @@ internal static class WayfinderSurface
         // 5000 vertices.
         if (uv == null || uv.Length != vertices.Length || normals.Length != vertices.Length ||
             vertices.Length > 5000) return null;
-        var captured = layout.PieceMatrix;
+        var pieceMatrix = layout.PieceMatrix;
         // A near-zero determinant means PieceMatrix collapses a direction, and the face normals
         // computed with it would be meaningless.
-        if (Mathf.Abs(captured.determinant) < 0.00001f) return null;
+        if (Mathf.Abs(pieceMatrix.determinant) < 0.00001f) return null;
 
         var outVertices = new List<Vector3>();
         var outNormals = new List<Vector3>();
@@ -606,8 +606,8 @@ internal static class WayfinderSurface
                 var c = triangles[i + 2];
                 // The face normal is taken in piece space with MultiplyVector, which ignores
                 // translation, so the floor test sees the piece's orientation.
-                var normal = Vector3.Cross(captured.MultiplyVector(vertices[b] - vertices[a]),
-                    captured.MultiplyVector(vertices[c] - vertices[a])).normalized;
+                var normal = Vector3.Cross(pieceMatrix.MultiplyVector(vertices[b] - vertices[a]),
+                    pieceMatrix.MultiplyVector(vertices[c] - vertices[a])).normalized;
                 // Horizontal floors keep only near-horizontal triangles.
                 if (layout.HorizontalFloor && Mathf.Abs(normal.y) < 0.94f) continue;
                 // Skip triangles with degenerate UVs or geometry.
@@ -642,10 +642,10 @@ internal static class WayfinderSurface
         if (grade == null || !grade.GrainOnly) return null;
         // The orange and purple tiers each get their own vertex colour; every other tier gets the
         // blue one.
-        var base3 = tier == Grades.WayfinderOrange ? new Color(1f, 0.35f, 0.055f, 1f) : tier == Grades.WayfinderPurple
+        var color = tier == Grades.WayfinderOrange ? new Color(1f, 0.35f, 0.055f, 1f) : tier == Grades.WayfinderPurple
             ? new Color(0.65f, 0.22f, 1f, 1f) : new Color(0.18f, 0.54f, 1f, 1f);
         var mesh = new Mesh { name = source.name + " (Pitchit independent glow)" };
-        var colors = Enumerable.Repeat(base3, outVertices.Count).ToArray();
+        var colors = Enumerable.Repeat(color, outVertices.Count).ToArray();
 
         mesh.vertices = outVertices.ToArray();
         mesh.uv = outUv.ToArray();
@@ -685,6 +685,6 @@ internal static class WayfinderSurface
         loadAttempted = false;
         // Strength returns to 0, so newly created materials start with no glow and full
         // deformation until SetIntensity is called.
-        nextVisibility = value = 0f;
+        nextVisibility = intensity = 0f;
     }
 }
