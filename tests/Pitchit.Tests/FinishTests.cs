@@ -1,4 +1,4 @@
-// The look of a coat (issues 8 and 11): coated wood swaps its wood materials for tinted copies that
+// The look of a coat: coated wood swaps its wood materials for tinted copies that
 // pieces share and release, and frosted sap builds one shared frosted grain texture per wood texture.
 using System.Linq;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Job 10: Wayfinder overlays on authored surfaces, on board meshes built here to fit the layouts.
+// Wayfinder overlays on authored surfaces, on board meshes built here to fit the layouts.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
